@@ -450,7 +450,8 @@ namespace SerialNET
 			}
 			set
 			{
-				License.IsStandard();
+				if (value)
+					License.IsStandard();
 				if (	(value) &&
 						(m_handle == IntPtr.Zero)	)
 				{
@@ -734,41 +735,41 @@ namespace SerialNET
 			uint fBits = 0;
 
 			//binary mode
-			fBits |= Win32.fBinary;
+			fBits |= (uint)Win32.DTCflags.fBinary;
 
 			//parity
 
 
-			if (m_parity != Parity.none)
-				fBits |= Win32.fParity;
+			if (m_parity != Parity.No)
+				fBits |= (uint)Win32.DTCflags.fParity;
 			dcb.Parity = (byte)m_parity;
 
 			//Flow-Control
 
 			if ((m_handshake & Handshake.RTS) == Handshake.RTS)
 			{
-				fBits |= 4 | Win32.fRtsControl_HANDSHAKE;			
+				fBits |= 4 | (uint)Win32.DTCflags.fRtsControlHandshake;			
 			}
 			else
 			{
-				if (m_dtr)
-					fBits |= Win32.fRtsControl_ENABLE;
+				if (m_rts)
+					fBits |= (uint)Win32.DTCflags.fRtsControlEnable;
 			}
 		
 			if ((m_handshake & Handshake.DTR) == Handshake.DTR)
 			{
 				fBits |= 64;
-				fBits |= Win32.fDtrControl_HANDSHAKE;
+				fBits |= (uint)Win32.DTCflags.fDtrControlHandshake;
 			}
 			else
 			{
 				if (m_dtr)
-					fBits |= Win32.fDtrControl_ENABLE;
+					fBits |= (uint)Win32.DTCflags.fDtrControlEnable;
 			}
 
 			if ((m_handshake & Handshake.XonXoff) == Handshake.XonXoff)
 			{
-				fBits |= Win32.fInX | Win32.fOutX;
+				fBits |= (uint)(Win32.DTCflags.fInX | Win32.DTCflags.fOutX);
 			}
 			//set flags
 			dcb.Flags = (uint)fBits;
@@ -1207,7 +1208,7 @@ namespace SerialNET
 
 		private static byte[] m_port_list_xp()
 		{
-			RegKey k = new RegKey(Win32.HKEY_LOCAL_MACHINE);
+			RegKey k = new RegKey((uint)RootKeys.LocalMachine);
 			RegKey ks = k.OpenSubKey("Hardware\\DeviceMap\\SerialComm", true);
 			if (ks == null)
 			{
@@ -1247,7 +1248,7 @@ namespace SerialNET
 	
 		private static byte[] m_port_list_ce()
 		{
-			RegKey rkey = new RegKey(Win32.HKEY_LOCAL_MACHINE);
+			RegKey rkey = new RegKey((uint)RootKeys.LocalMachine);
 			RegKey key = rkey.OpenSubKey(@"Drivers\Active", true);
 			if (key == null)
 			{
