@@ -33,5 +33,23 @@ namespace SerialNET.Tests
             }));
             Assert.Equal("refused: You need at least a SerialTools Standard License", e.Message);
         }
+
+        [Fact]
+        public void VPortCreateNeedsProLicence()
+        {
+            Exception e = Assert.Throws<Exception>(() => TestPorts.Unlicensed(() =>
+            {
+                VPort v = new VPort();
+                try
+                {
+                    v.Created = true;
+                }
+                finally
+                {
+                    v.Dispose();
+                }
+            }));
+            Assert.Equal("Not a SerialTools Pro license", e.Message);
+        }
     }
 }
