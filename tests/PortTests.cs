@@ -179,5 +179,30 @@ namespace SerialNET.Tests
                 }
             });
         }
+
+        [Fact]
+        public void ListGivesTheComPorts()
+        {
+            string folder = Environment.GetEnvironmentVariable("SERIALNET_PORTS");
+            TestPorts.UseFolder("serialnet-list");
+            try
+            {
+                VPort a = TestPorts.Created(v => v.ComPort = 12), b = TestPorts.Created(v => v.ComPort = 3);
+                try
+                {
+                    Assert.Equal(new byte[] { 3, 12 }, Port.List);
+                }
+                finally
+                {
+                    a.Dispose();
+                    b.Dispose();
+                }
+                Assert.Empty(Port.List);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SERIALNET_PORTS", folder);
+            }
+        }
     }
 }
