@@ -20,7 +20,7 @@ namespace SerialNET.Tests
             {
                 ui = Thread.CurrentThread.ManagedThreadId;
                 form = new Form();
-                form.Load += (s, e) => loaded.Set();
+                form.Load += (s, e) => form.BeginInvoke(new MethodInvoker(() => loaded.Set())); // once the form is made
                 Application.Run(form);
             });
             t.Start();
