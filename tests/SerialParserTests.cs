@@ -25,18 +25,11 @@ namespace SerialNET.Tests
             Assert.Null(p.Parse());
             p.Write("o>");
             Assert.Equal("<two>", p.Parse());
-        }
-
-        [Fact]
-        public void StartTriggerSplitOverTwoWrites()
-        {
-            SerialParser p = new SerialParser();
-            p.StartTrigger = "$GP";
-            p.EndTrigger = "\n";
+            p.StartTrigger = "$GP"; // split over two writes
             p.Write("noise$G");
             Assert.Null(p.Parse());
-            p.Write("P1,2\n");
-            Assert.Equal("$GP1,2\n", p.Parse());
+            p.Write("P1>");
+            Assert.Equal("$GP1>", p.Parse());
         }
 
         [Fact]
