@@ -211,6 +211,8 @@ static int create_port(int h, VPort *v)
     return 1;
 }
 
+/* The handle is spent; its entry stays, so that a late call from the
+   VPort's event thread finds it deleted instead of freed memory. */
 void VPort_Delete(int h)
 {
     VPort *v = get(h);

@@ -27,17 +27,13 @@ namespace SerialNET.Tests
         [Fact]
         public void OpenErrors()
         {
-            License.SetPro();
-            using (Port p = new Port())
-            {
-                p.ComPort = 99;
-                Assert.Equal("Port does not exist", Assert.Throws<Exception>(() => p.Enabled = true).Message);
-            }
             TestPorts.WithVPort(v =>
             {
                 using (Port p = TestPorts.Open(v))
                 using (Port q = new Port())
                 {
+                    q.ComPort = v.ComPort + 1;
+                    Assert.Equal("Port does not exist", Assert.Throws<Exception>(() => q.Enabled = true).Message);
                     q.ComPort = v.ComPort;
                     Assert.Equal("Port in use", Assert.Throws<Exception>(() => q.Enabled = true).Message);
                     p.Enabled = false;

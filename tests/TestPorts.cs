@@ -20,12 +20,12 @@ namespace SerialNET.Tests
             UseFolder("serialnet-tests");
         }
 
-        internal static string UseFolder(string name)
+        // Points SERIALNET_PORTS at a new folder of this run's.
+        internal static void UseFolder(string name)
         {
             string dir = Path.Combine(Path.GetTempPath(), name + "-" + System.Diagnostics.Process.GetCurrentProcess().Id);
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("SERIALNET_PORTS", dir);
-            return dir;
         }
 
         // A created virtual port on a new COM number (needs the Pro licence).
