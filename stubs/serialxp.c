@@ -195,6 +195,8 @@ static int create_port(int h, VPort *v)
     mkdir(ports_dir(dir, sizeof dir), 0777);
     memset(&t, 0, sizeof t);
     cfmakeraw(&t);
+    cfsetspeed(&t, B9600);
+    t.c_cflag |= CREAD | CLOCAL;
     if (v->master >= 0 || openpty(&v->master, &slave, name, &t, NULL) != 0)
         return set_error(h, 4, "Could not create the virtual port");
     close(slave);
