@@ -230,8 +230,9 @@ int EscapeCommFunction(Port *p, int fn)
     case 4: return set_lines(p, TIOCM_RTS, 0);
     case 5: return set_lines(p, TIOCM_DTR, 1);
     case 6: return set_lines(p, TIOCM_DTR, 0);
-    case 8: return ioctl(p->fd, TIOCSBRK) == 0 || errno == ENOTTY || errno == EINVAL ? 1 : fail(ERROR_GEN_FAILURE);
-    case 9: return ioctl(p->fd, TIOCCBRK) == 0 || errno == ENOTTY || errno == EINVAL ? 1 : fail(ERROR_GEN_FAILURE);
+    case 8:
+    case 9: /* break on, off */
+        return ioctl(p->fd, fn == 8 ? TIOCSBRK : TIOCCBRK) == 0 || errno == ENOTTY || errno == EINVAL ? 1 : fail(ERROR_GEN_FAILURE);
     }
     return fail(ERROR_INVALID_PARAMETER);
 }

@@ -62,14 +62,7 @@ namespace SerialNET.Tests
             {
                 BlockingCollection<string> events = new BlockingCollection<string>();
                 Func<string, string> where = e => e + (Thread.CurrentThread.ManagedThreadId == ui ? " on form thread" : "");
-                VPort v = TestPorts.Created(w =>
-                {
-                    w.Parent = form;
-                    w.OnOpened += () => events.Add(where("opened"));
-                    w.OnDataFromPort += s => events.Add(where(s));
-                    w.OnClosed += () => events.Add(where("closed"));
-                });
-                try
+                TestPorts.WithVPort(v =>
                 {
                     Assert.Equal("Parent cannot be set when virtual port is created!", Assert.Throws<Exception>(() => v.Parent = null).Message);
                     using (Port p = TestPorts.Open(v))
@@ -79,11 +72,13 @@ namespace SerialNET.Tests
                         Assert.Equal("hi on form thread", TestPorts.Next(events));
                     }
                     Assert.Equal("closed on form thread", TestPorts.Next(events));
-                }
-                finally
+                }, w =>
                 {
-                    v.Dispose();
-                }
+                    w.Parent = form;
+                    w.OnOpened += () => events.Add(where("opened"));
+                    w.OnDataFromPort += s => events.Add(where(s));
+                    w.OnClosed += () => events.Add(where("closed"));
+                });
             });
         }
     }

@@ -41,9 +41,9 @@ namespace SerialNET.Tests
         }
 
         // Runs a job on a created virtual port and removes it after.
-        internal static void WithVPort(Action<VPort> job)
+        internal static void WithVPort(Action<VPort> job, Action<VPort> setup = null)
         {
-            VPort v = Created();
+            VPort v = Created(setup);
             try
             {
                 job(v);

@@ -48,13 +48,7 @@ namespace SerialNET.Tests
         public void OpenedDataAndClosedEvents()
         {
             BlockingCollection<string> events = new BlockingCollection<string>();
-            VPort v = TestPorts.Created(w =>
-            {
-                w.OnOpened += () => events.Add("opened");
-                w.OnDataFromPort += s => events.Add("data " + s);
-                w.OnClosed += () => events.Add("closed");
-            });
-            try
+            TestPorts.WithVPort(v =>
             {
                 for (int i = 0; i < 2; i++)
                 {
@@ -68,11 +62,12 @@ namespace SerialNET.Tests
                 }
                 Assert.Equal("Events and DataFromPort() cannot be used at the same time",
                     Assert.Throws<Exception>(() => v.DataFromPort(1, 1)).Message);
-            }
-            finally
+            }, w =>
             {
-                v.Dispose();
-            }
+                w.OnOpened += () => events.Add("opened");
+                w.OnDataFromPort += s => events.Add("data " + s);
+                w.OnClosed += () => events.Add("closed");
+            });
         }
 
         [Fact]
