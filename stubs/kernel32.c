@@ -3,7 +3,9 @@
    folder (ports.h): a tty, or the pty of a virtual port. Errors reach
    GetLastError through errno, as Windows' codes. On a pty, which has no
    modem lines, the port behaves as if a loopback plug is fitted:
-   CTS follows RTS; DSR, DCD and RI follow DTR. */
+   CTS follows RTS; DSR, DCD and RI follow DTR. A pty keeps no character
+   size or parity either: it takes any ByteSize and Parity and carries
+   whole bytes (CS8, no parity). */
 #include <errno.h>
 #include <fcntl.h>
 #include <poll.h>
@@ -138,6 +140,7 @@ int SetCommState(Port *p, DCB *dcb)
     static const tcflag_t parities[] = {0, PARENB | PARODD, PARENB, PARENB | PARODD | CMSPAR, PARENB | CMSPAR};
     struct termios t;
     size_t i;
+    int m;
     uint32_t rts = (dcb->Flags >> 12) & 3, dtr = (dcb->Flags >> 4) & 3;
     if (dcb->ByteSize < 5 || dcb->ByteSize > 8 || dcb->Parity > 4 || (dcb->StopBits != 0 && dcb->StopBits != 2))
         return fail(ERROR_INVALID_PARAMETER);
@@ -149,7 +152,10 @@ int SetCommState(Port *p, DCB *dcb)
     cfsetispeed(&t, speeds[i].speed);
     cfsetospeed(&t, speeds[i].speed);
     t.c_cflag &= ~(CSIZE | PARENB | PARODD | CMSPAR | CSTOPB | CRTSCTS);
-    t.c_cflag |= CLOCAL | CREAD | sizes[dcb->ByteSize - 5] | parities[dcb->Parity];
+    if (ioctl(p->fd, TIOCMGET, &m) != 0) /* pty: no wire, so whole bytes without parity */
+        t.c_cflag |= CLOCAL | CREAD | CS8;
+    else
+        t.c_cflag |= CLOCAL | CREAD | sizes[dcb->ByteSize - 5] | parities[dcb->Parity];
     if (dcb->StopBits == 2)
         t.c_cflag |= CSTOPB;
     if ((dcb->Flags & 0x4) || rts == 2)

@@ -12,11 +12,14 @@ namespace SerialNET.Tests
         {
             TestPorts.WithVPort(v =>
             {
-                using (Port p = TestPorts.Open(v, q => { q.BaudRate = 115200; q.Parity = Parity.Even; q.StopBits = StopBits.Two; q.ByteSize = 7; }))
+                using (Port p = TestPorts.Open(v, q => { q.Parity = Parity.Even; q.ByteSize = 7; }))
                 {
                     Assert.True(v.PortStatus(true, TestPorts.Wait));
                     p.Handshake = Handshake.RTS | Handshake.XonXoff;
                     p.Parity = Parity.Mark;
+                    p.ByteSize = 6;
+                    p.BaudRate = 115200;
+                    p.StopBits = StopBits.Two;
                     p.Enabled = false;
                     Assert.False(p.Enabled);
                     Assert.False(v.PortStatus(false, TestPorts.Wait));
