@@ -13,6 +13,7 @@
 #define HKEY_LOCAL_MACHINE 0x80000002u
 #define PORTS_KEY 1u
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INVALID_HANDLE 6
 #define ERROR_MORE_DATA 234
 #define ERROR_NO_MORE_ITEMS 259
 
@@ -72,7 +73,9 @@ int RegEnumValue(uint32_t key, int index, char *name, int *len, int reserved, in
 {
     char entry[256];
     size_t n;
-    if (key != PORTS_KEY || !port_entry(index, entry, sizeof entry))
+    if (key != PORTS_KEY)
+        return ERROR_INVALID_HANDLE;
+    if (!port_entry(index, entry, sizeof entry))
         return ERROR_NO_MORE_ITEMS;
     n = strlen(entry);
     if ((int)n >= *len)

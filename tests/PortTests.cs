@@ -197,6 +197,12 @@ namespace SerialNET.Tests
                     b.Dispose();
                 }
                 Assert.Empty(Port.List);
+                RegKey closed = new RegKey((uint)RootKeys.LocalMachine);
+                closed.Dispose();
+                string[] names = null;
+                ThreadPool.QueueUserWorkItem(_ => names = closed.GetValueNames());
+                Assert.True(SpinWait.SpinUntil(() => names != null, TestPorts.Wait));
+                Assert.Empty(names);
             }
             finally
             {

@@ -272,7 +272,7 @@ namespace SerialNET
             int len = (int)sname.Length;
             err = RegEnumValue(m_hkey, index, sname, ref len, 0, 0, null, 0);
 
-            while (err != 259)
+            while (err == 0)
             { // still data to read
                 names.Add(new string(sname, 0, len));
                 ++index;
@@ -332,7 +332,7 @@ namespace SerialNET
             int len = (int)skeyname.Length;
             err = RegEnumKeyEx(m_hkey, index, skeyname, ref len, 0, null, 0, 0);
 
-            while (err != 259)
+            while (err == 0)
             { // still data to read
                 names.Add(new string(skeyname, 0, len));
                 ++index;
