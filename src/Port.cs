@@ -815,7 +815,8 @@ namespace SerialNET
 			ManualResetEvent me = new ManualResetEvent(false);
 			Win32.OVERLAPPED ov;
 			ov.hEvent = me.SafeWaitHandle.DangerousGetHandle();
-			ov.Offset = ov.OffsetHigh = ov.Internal = ov.InternalHigh = 0;
+			ov.Offset = ov.OffsetHigh = 0;
+			ov.Internal = ov.InternalHigh = IntPtr.Zero;
 
 			m_write_ev.Reset();
 			m_written_ev.Reset();
@@ -1033,7 +1034,8 @@ namespace SerialNET
 			ManualResetEvent me = new ManualResetEvent(false);
 			Win32.OVERLAPPED ov;
 			ov.hEvent = me.SafeWaitHandle.DangerousGetHandle();
-			ov.Offset = ov.OffsetHigh = ov.Internal = ov.InternalHigh = 0;
+			ov.Offset = ov.OffsetHigh = 0;
+			ov.Internal = ov.InternalHigh = IntPtr.Zero;
 
 			bool loop = true;
 			while (loop)

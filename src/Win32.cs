@@ -331,8 +331,8 @@ namespace SerialNET
         
         internal unsafe struct OVERLAPPED 
 		{
-            public int Internal;
-            public int InternalHigh;
+            public IntPtr Internal;
+            public IntPtr InternalHigh;
             public int Offset;
             public int OffsetHigh;
             public IntPtr hEvent;
