@@ -492,7 +492,7 @@ namespace SerialNET
 						m_write_commtimeouts();
 						if (m_infra_red)
 							this.InfraRed = true;
-						if (m_dtr)
+						if (m_dtr && ((m_handshake & Handshake.DTR) != Handshake.DTR))
 							DTR = m_dtr;
 					}
 					catch (Exception e)
@@ -597,22 +597,28 @@ namespace SerialNET
 		{
 			Monitor.Enter(m_write_lock);
 			int ret = 0;
-			m_check_port_enabled(true);
-			if (	(Data != null)
-					&&
-					(Data.Length > 0)	)
+			try
 			{
-				Monitor.Enter(m_lock);
-				m_write_list.Add(Data);
-				Monitor.Exit(m_lock);
-				m_write_ev.Set();
-				if (m_on_written == null)
+				m_check_port_enabled(true);
+				if (	(Data != null)
+						&&
+						(Data.Length > 0)	)
 				{
-					m_written_ev.WaitOne();
-					ret = m_bytes_written;
+					Monitor.Enter(m_lock);
+					m_write_list.Add(Data);
+					Monitor.Exit(m_lock);
+					m_write_ev.Set();
+					if (m_on_written == null)
+					{
+						m_written_ev.WaitOne();
+						ret = m_bytes_written;
+					}
 				}
 			}
-			Monitor.Exit(m_write_lock);
+			finally
+			{
+				Monitor.Exit(m_write_lock);
+			}
 			return ret;
 		}
 
@@ -968,6 +974,11 @@ namespace SerialNET
 						if ((m_purge_action & Win32.PURGE_TXCLEAR) == Win32.PURGE_TXCLEAR)
 						{
 							Monitor.Enter(m_lock);
+							if ((m_write_list.Count != 0) && (m_on_written == null))
+							{ // a Write waits for data that is dropped
+								m_bytes_written = 0;
+								m_written_ev.Set();
+							}
 							m_write_list.Clear();
 							Monitor.Exit(m_lock);
 						}
@@ -1022,6 +1033,8 @@ namespace SerialNET
 			m_write_ev.Set();
 			Win32.CloseHandle(m_handle);
 			m_handle = IntPtr.Zero;
+			m_bytes_written = 0; // a waiting Write returns: nothing more is written
+			m_written_ev.Set();
 			m_read_ended_ev.Set();
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SerialNET.Tests
@@ -12,7 +13,7 @@ namespace SerialNET.Tests
         {
             TestPorts.WithVPort(v =>
             {
-                using (Port p = TestPorts.Open(v, q => { q.Parity = Parity.Even; q.ByteSize = 7; }))
+                using (Port p = TestPorts.Open(v, q => { q.Parity = Parity.Even; q.ByteSize = 7; q.Handshake = Handshake.DTR; }))
                 {
                     Assert.True(v.PortStatus(true, TestPorts.Wait));
                     p.Handshake = Handshake.RTS | Handshake.XonXoff;
@@ -64,6 +65,9 @@ namespace SerialNET.Tests
                     Assert.Equal(0, p.Write("abc"));
                     Assert.Equal(3, TestPorts.Next(written));
                     Assert.Equal("abc", v.DataFromPort(3, TestPorts.Wait));
+                    p.Enabled = false;
+                    Assert.Equal("Com port not enabled!", Assert.Throws<Exception>(() => p.Write("x")).Message);
+                    Assert.True(Task.Run(() => Assert.Throws<Exception>(() => p.Write("x"))).Wait(TestPorts.Wait));
                 }
             });
         }
