@@ -213,8 +213,8 @@ static int create_port(int h, VPort *v)
     return 1;
 }
 
-/* The handle is spent; its entry stays, so that a late call from the
-   VPort's event thread finds it deleted instead of freed memory. */
+/* The handle is spent; its entry stays, so that a late call finds it
+   deleted instead of freed memory. */
 void VPort_Delete(int h)
 {
     VPort *v = get(h);
@@ -443,6 +443,8 @@ void VPort_DataFromPort3(int h, wchar **data)
     leave(v);
 }
 
+/* Waits up to timeout ms for the other side to reach status (0: returns
+   at once); whether another program has the port open. */
 int VPort_PortStatus(int h, int status, int timeout)
 {
     VPort *v = get(h);
@@ -450,7 +452,7 @@ int VPort_PortStatus(int h, int status, int timeout)
     int open;
     if (!v || !enter(h, v))
         return 0;
-    while ((open = slave_open(v)) != (status != 0) && v->created && (timeout == 0 || now_ms() < until)) {
+    while ((open = slave_open(v)) != (status != 0) && v->created && now_ms() < until) {
         struct pollfd p = {v->wake[0], POLLIN, 0};
         poll(&p, 1, 10);
         if (p.revents)

@@ -184,7 +184,12 @@ namespace SerialNET
       if (!m_disposed)
       {
         Created = false;
-        VPort_Delete();
+        lock (this)
+        {
+          m_disposed = true;
+          if (m_readers == 0) //Else the last reader thread deletes it
+            VPort_Delete();
+        }
       }
       m_disposed = true;
     }
@@ -226,6 +231,7 @@ namespace SerialNET
 
     private System.Windows.Forms.Control m_parent;
     private Thread m_read_thread;
+    private int m_readers;
 
     private int m_handle;
 
@@ -251,7 +257,9 @@ namespace SerialNET
 
         if  (value && this.m_events_used())
         { //Create thread
-          m_read_thread = new Thread(new ThreadStart(m_read_func)); 
+          lock (this)
+            m_readers++;
+          m_read_thread = new Thread(new ThreadStart(m_read_thread_func)); 
           m_read_thread.Start();
         }
       }
@@ -464,7 +472,9 @@ namespace SerialNET
 
       while (true)
       {
-        VPort_PortStatus(true, 0); //Wait for port to be opened
+        while (!VPort_PortStatus(true, 1000)) //Wait for port to be opened
+          if (!VPort_GetCreated())
+            return;
 
         if (!VPort_GetCreated())
           return;
@@ -517,6 +527,14 @@ namespace SerialNET
           }
         }
       }
+    }
+
+    private void m_read_thread_func()
+    {
+      m_read_func();
+      lock (this)
+        if ((--m_readers == 0) && m_disposed) //Disposed while reading
+          VPort_Delete();
     }
 
     private void m_dispatch(VCallbackWrapper wrapper)
