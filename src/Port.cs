@@ -240,7 +240,7 @@ namespace SerialNET
 					m_infra_red = value;
 					if (m_check_port_enabled(false))
 					{
-						bool b = Win32.EscapeCommFunction(m_handle, value ? 10 : 11);
+						bool b = Win32.EscapeCommFunction(m_handle, value ? Win32.SETIR : Win32.CLRIR);
 						if (!b)
 							m_throw(Win32.GetLastError().ToString() + ": Error enabling IR");
 					}
@@ -253,7 +253,7 @@ namespace SerialNET
 			set
 			{
 				m_check_port_enabled(true);
-				bool b = Win32.EscapeCommFunction(m_handle, value ? 8 : 9);
+				bool b = Win32.EscapeCommFunction(m_handle, value ? Win32.SETBREAK : Win32.CLRBREAK);
 				if (!b)
 					m_throw(Win32.GetLastError().ToString() + ": Error setting break");
 			}
@@ -339,7 +339,7 @@ namespace SerialNET
 				m_rts = value;
 				if (Enabled)
 				{
-					bool b = Win32.EscapeCommFunction(m_handle, value ? 3 : 4);
+					bool b = Win32.EscapeCommFunction(m_handle, value ? Win32.SETRTS : Win32.CLRRTS);
 					if (!b)
 						m_throw(Win32.GetLastError().ToString() + ": Error setting RTS");
 				}
@@ -355,7 +355,7 @@ namespace SerialNET
 				m_dtr = value;
 				if (Enabled)
 				{
-					bool b = Win32.EscapeCommFunction(m_handle, value ? 5 : 6);
+					bool b = Win32.EscapeCommFunction(m_handle, value ? Win32.SETDTR : Win32.CLRDTR);
 					if (!b)
 						m_throw(Win32.GetLastError().ToString() + ": Error setting DTR");
 				}
@@ -754,7 +754,7 @@ namespace SerialNET
 
 			if ((m_handshake & Handshake.RTS) == Handshake.RTS)
 			{
-				fBits |= 4 | (uint)Win32.DTCflags.fRtsControlHandshake;			
+				fBits |= (uint)(Win32.DTCflags.fOutxCtsFlow | Win32.DTCflags.fRtsControlHandshake);			
 			}
 			else
 			{
@@ -764,7 +764,7 @@ namespace SerialNET
 		
 			if ((m_handshake & Handshake.DTR) == Handshake.DTR)
 			{
-				fBits |= 64;
+				fBits |= (uint)Win32.DTCflags.fDsrSensitivity;
 				fBits |= (uint)Win32.DTCflags.fDtrControlHandshake;
 			}
 			else

@@ -290,7 +290,7 @@ namespace SerialNET
 
             // get the size of data
             int err = RegQueryValueEx(m_hkey, name, 0, ref t, null, ref len);
-            if (err == 87)
+            if (err == Win32.ERROR_INVALID_PARAMETER)
                 return null;
 
             byData = new byte[len];
