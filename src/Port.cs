@@ -741,41 +741,41 @@ namespace SerialNET
 			uint fBits = 0;
 
 			//binary mode
-			fBits |= (uint)Win32.DTCflags.fBinary;
+			fBits |= (uint)Win32.DCBFlags.fBinary;
 
 			//parity
 
 
 			if (m_parity != Parity.No)
-				fBits |= (uint)Win32.DTCflags.fParity;
+				fBits |= (uint)Win32.DCBFlags.fParity;
 			dcb.Parity = (byte)m_parity;
 
 			//Flow-Control
 
 			if ((m_handshake & Handshake.RTS) == Handshake.RTS)
 			{
-				fBits |= (uint)(Win32.DTCflags.fOutxCtsFlow | Win32.DTCflags.fRtsControlHandshake);			
+				fBits |= (uint)(Win32.DCBFlags.fOutxCtsFlow | Win32.DCBFlags.fRtsControlHandshake);			
 			}
 			else
 			{
 				if (m_rts)
-					fBits |= (uint)Win32.DTCflags.fRtsControlEnable;
+					fBits |= (uint)Win32.DCBFlags.fRtsControlEnable;
 			}
 		
 			if ((m_handshake & Handshake.DTR) == Handshake.DTR)
 			{
-				fBits |= (uint)Win32.DTCflags.fDsrSensitivity;
-				fBits |= (uint)Win32.DTCflags.fDtrControlHandshake;
+				fBits |= (uint)Win32.DCBFlags.fDsrSensitivity;
+				fBits |= (uint)Win32.DCBFlags.fDtrControlHandshake;
 			}
 			else
 			{
 				if (m_dtr)
-					fBits |= (uint)Win32.DTCflags.fDtrControlEnable;
+					fBits |= (uint)Win32.DCBFlags.fDtrControlEnable;
 			}
 
 			if ((m_handshake & Handshake.XonXoff) == Handshake.XonXoff)
 			{
-				fBits |= (uint)(Win32.DTCflags.fInX | Win32.DTCflags.fOutX);
+				fBits |= (uint)(Win32.DCBFlags.fInX | Win32.DCBFlags.fOutX);
 			}
 			//set flags
 			dcb.Flags = (uint)fBits;
@@ -813,7 +813,7 @@ namespace SerialNET
 			int br = 0;
 			byte[] data = new byte[50];
 			string s = null;
-			int sample_cts = 0;
+			int modem_status = 0;
 			int state_changes = 0;
 			CallbackWrapper cb = null;
 			int err = 0;
@@ -839,33 +839,33 @@ namespace SerialNET
 					return;
 				}
 				state_changes = 0;
-				sample_cts = 0;
+				modem_status = 0;
 
-				Win32.GetCommModemStatus(m_handle, ref sample_cts);
+				Win32.GetCommModemStatus(m_handle, ref modem_status);
 
-				bool new_cts = (sample_cts & Win32.MS_CTS_ON) != 0;
-				if (new_cts != m_old_cts)
+				bool new_state = (modem_status & Win32.MS_CTS_ON) != 0;
+				if (new_state != m_old_cts)
 				{
 					state_changes |= Win32.EV_CTS;
-					m_old_cts = new_cts;
+					m_old_cts = new_state;
 				}
-				new_cts = (sample_cts & Win32.MS_DSR_ON) != 0;
-				if (new_cts != m_old_dsr)
+				new_state = (modem_status & Win32.MS_DSR_ON) != 0;
+				if (new_state != m_old_dsr)
 				{
 					state_changes |= Win32.EV_DSR;
-					m_old_dsr = new_cts;
+					m_old_dsr = new_state;
 				}
-				new_cts = (sample_cts & Win32.MS_RLSD_ON) != 0;
-				if (new_cts != m_old_dcd)
+				new_state = (modem_status & Win32.MS_RLSD_ON) != 0;
+				if (new_state != m_old_dcd)
 				{
 					state_changes |= Win32.EV_RLSD;
-					m_old_dcd = new_cts;
+					m_old_dcd = new_state;
 				}
-				new_cts = (sample_cts & Win32.MS_RING_ON) != 0;
-				if (new_cts != m_old_ri)
+				new_state = (modem_status & Win32.MS_RING_ON) != 0;
+				if (new_state != m_old_ri)
 				{
 					state_changes |= Win32.EV_RING;
-					m_old_ri = new_cts;
+					m_old_ri = new_state;
 				}
 
 				if (	((state_changes & Win32.EV_CTS) != 0)

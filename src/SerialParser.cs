@@ -81,7 +81,7 @@ namespace SerialNET
                 return null;
 			int o_len = m_buf_string.Length;
             string ret_str = null;
-			int ret_idx = 0;
+			int trigger_len = 0;
             int idx = 0;
             if (m_start_trigger != null && m_start_found == false)
             {
@@ -92,9 +92,9 @@ namespace SerialNET
                     // all but enough characters at the end
                     // so that the next data can possibly complete
                     // the trigger
-                    ret_idx = m_start_trigger.Length;
-                    if (o_len > ret_idx)
-                        m_buf_string = m_buf_string.Substring(o_len - ret_idx, ret_idx);
+                    trigger_len = m_start_trigger.Length;
+                    if (o_len > trigger_len)
+                        m_buf_string = m_buf_string.Substring(o_len - trigger_len, trigger_len);
                 }
                 else
                 {
@@ -110,9 +110,9 @@ namespace SerialNET
                 {
                     if ((idx = m_buf_string.IndexOf(m_end_trigger)) != -1)
                     {
-                        ret_idx = m_end_trigger.Length;
-                        ret_str = m_buf_string.Substring(0, (idx + ret_idx));
-                        m_buf_string = m_buf_string.Substring(idx + ret_idx);
+                        trigger_len = m_end_trigger.Length;
+                        ret_str = m_buf_string.Substring(0, (idx + trigger_len));
+                        m_buf_string = m_buf_string.Substring(idx + trigger_len);
                         m_start_found = false;
                     }
                 }

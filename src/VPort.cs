@@ -672,12 +672,12 @@ namespace SerialNET
         return VPort_GetTimeout_XP(m_handle);
     }
 
-    private void VPort_SetTimeout(int BufferSize)
+    private void VPort_SetTimeout(int Timeout)
     {
       if (Win32.Platform == Platform.WinCE)
-        VPort_SetTimeout_CE(m_handle, BufferSize);
+        VPort_SetTimeout_CE(m_handle, Timeout);
       else
-        VPort_SetTimeout_XP(m_handle, BufferSize);
+        VPort_SetTimeout_XP(m_handle, Timeout);
     }
 
     private int VPort_GetComPort()
@@ -688,12 +688,12 @@ namespace SerialNET
         return VPort_GetComPort_XP(m_handle);
     }
 
-    private void VPort_SetComPort(int BufferSize)
+    private void VPort_SetComPort(int ComPort)
     {
       if (Win32.Platform == Platform.WinCE)
-        VPort_SetComPort_CE(m_handle, BufferSize);
+        VPort_SetComPort_CE(m_handle, ComPort);
       else
-        VPort_SetComPort_XP(m_handle, BufferSize);
+        VPort_SetComPort_XP(m_handle, ComPort);
     }
 
     private bool VPort_GetCreated()
@@ -704,12 +704,12 @@ namespace SerialNET
         return VPort_GetCreated_XP(m_handle) != 0 ? true : false;
     }
 
-    private void VPort_SetCreated(int BufferSize)
+    private void VPort_SetCreated(int Created)
     {
       if (Win32.Platform == Platform.WinCE)
-        VPort_SetCreated_CE(m_handle, BufferSize);
+        VPort_SetCreated_CE(m_handle, Created);
       else
-        VPort_SetCreated_XP(m_handle, BufferSize);
+        VPort_SetCreated_XP(m_handle, Created);
     }
     
     private void VPort_EscapeZeros()

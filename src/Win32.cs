@@ -159,7 +159,7 @@ namespace SerialNET
 
         [DllImport("coredll", EntryPoint="WriteFile", SetLastError=true)]
         private static extern unsafe Int32 WriteFileCE(
-            IntPtr handle, byte* bytes, Int32 numBytesToRead, 
+            IntPtr handle, byte* bytes, Int32 numBytesToWrite, 
             ref Int32 numBytesWritten, OVERLAPPED* overlapped);
 
         [DllImport("kernel32", EntryPoint="WriteFile", SetLastError=true)]
@@ -281,7 +281,7 @@ namespace SerialNET
         }
 
         [Flags]
-        internal enum DTCflags
+        internal enum DCBFlags
         {
             fBinary = 0x00000001,	
 			fParity = 0x00000002,
