@@ -778,7 +778,7 @@ namespace SerialNET
 				fBits |= (uint)(Win32.DCBFlags.fInX | Win32.DCBFlags.fOutX);
 			}
 			//set flags
-			dcb.Flags = (uint)fBits;
+			dcb.Flags = fBits;
 
 			dcb.ByteSize = (byte)ByteSize;
 			dcb.StopBits = (byte)StopBits;
@@ -1235,7 +1235,7 @@ namespace SerialNET
 			ArrayList al = new ArrayList();
 			string s = null;
 			object obj = null;
-			byte b = (byte)0;
+			byte b = 0;
 
 			for (int i = 0; i < len; i++)
 			{
@@ -1276,7 +1276,7 @@ namespace SerialNET
 			RegKey o = null;
 			string val = null;
 			object obj = null;
-			byte b = (byte)0x00;
+			byte b = 0;
 			for (int i = 0; i < sks.Length; i++)
 			{
 				o = key.OpenSubKey(sks[i], true);
@@ -1323,7 +1323,7 @@ namespace SerialNET
 							(cc > '9') )
 						break;
 					ret *= 10;
-					ret += (int)cc - (int)'0';
+					ret += cc - '0';
 				}
 			}
 			return ret;

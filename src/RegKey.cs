@@ -269,14 +269,14 @@ namespace SerialNET
             ArrayList names = new ArrayList();
             int index = 0;
             char[] sname = new char[256];
-            int len = (int)sname.Length;
+            int len = sname.Length;
             err = RegEnumValue(m_hkey, index, sname, ref len, 0, 0, null, 0);
 
             while (err == 0)
             { // still data to read
                 names.Add(new string(sname, 0, len));
                 ++index;
-                len = (int)sname.Length;
+                len = sname.Length;
                 err = RegEnumValue(m_hkey, index, sname, ref len, 0, 0, null, 0);
             }
             return (string[])names.ToArray(typeof(string));
@@ -329,14 +329,14 @@ namespace SerialNET
             ArrayList names = new ArrayList();
             int index = 0;
             char[] skeyname = new char[256];
-            int len = (int)skeyname.Length;
+            int len = skeyname.Length;
             err = RegEnumKeyEx(m_hkey, index, skeyname, ref len, 0, null, 0, 0);
 
             while (err == 0)
             { // still data to read
                 names.Add(new string(skeyname, 0, len));
                 ++index;
-                len = (int)skeyname.Length;
+                len = skeyname.Length;
                 err = RegEnumKeyEx(m_hkey, index, skeyname, ref len, 0, null, 0, 0);
             }
             return (string[])names.ToArray(typeof(string));

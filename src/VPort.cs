@@ -699,9 +699,9 @@ namespace SerialNET
     private bool VPort_GetCreated()
     {
       if (Win32.Platform == Platform.WinCE)
-        return VPort_GetCreated_CE(m_handle) != 0 ? true : false;
+        return VPort_GetCreated_CE(m_handle) != 0;
       else
-        return VPort_GetCreated_XP(m_handle) != 0 ? true : false;
+        return VPort_GetCreated_XP(m_handle) != 0;
     }
 
     private void VPort_SetCreated(int Created)
@@ -723,9 +723,9 @@ namespace SerialNET
     private bool VPort_PortStatus(bool Status, int Timeout)
     {
       if (Win32.Platform == Platform.WinCE)
-        return (VPort_PortStatus_CE(m_handle, Status ? 1 : 0, Timeout) == 1 ? true : false);
+        return (VPort_PortStatus_CE(m_handle, Status ? 1 : 0, Timeout) == 1);
       else
-        return (VPort_PortStatus_XP(m_handle, Status ? 1 : 0, Timeout) == 1 ? true : false);
+        return (VPort_PortStatus_XP(m_handle, Status ? 1 : 0, Timeout) == 1);
     }
 
   }

@@ -398,7 +398,6 @@ namespace SerialNET
         {
             if (Platform == Platform.WinCE)
             {
-                int err = GetLastError();
                 return (ReadFileCE(handle, bytes_ptr, numBytesToRead, ref numBytesRead, overlapped) != 0);
             }
             else
@@ -415,7 +414,6 @@ namespace SerialNET
                 {
                     if (Platform == Platform.WinCE)
                     {
-                        int err = GetLastError();
                         return (WriteFileCE(handle, bytes_ptr, numBytesToWrite, ref numBytesWritten, overlapped) != 0);
                     }
                     else
